@@ -167,11 +167,11 @@ public sealed class RecordingService
     }
 
     /// <summary>
-    /// Draft also counts as active, so a session left in Draft by an undeleted failed start still
-    /// blocks new starts.
+    /// Preparing also counts as active, so a session left in Preparing by an undeleted failed start
+    /// still blocks new starts.
     /// </summary>
     private bool HasActiveSession() =>
-        _repository.ListSessions().Any(s => s.Status is SessionStatus.Draft or SessionStatus.Recording or SessionStatus.Processing);
+        _repository.ListSessions().Any(s => s.Status is SessionStatus.Preparing or SessionStatus.Recording or SessionStatus.Processing);
 
     /// <summary>
     /// Passes items through unchanged; with the 2000 interval, 4500 items report 2000, 4000 and

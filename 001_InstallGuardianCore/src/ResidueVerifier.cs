@@ -92,7 +92,7 @@ public sealed partial class ResidueVerifier
         }
     }
 
-    private static bool IsSameFile(FileEntry current, FileEntry? expected)
+    internal static bool IsSameFile(FileEntry current, FileEntry? expected)
     {
         if (expected is null || current.IsDirectory != expected.IsDirectory)
         {
@@ -103,7 +103,7 @@ public sealed partial class ResidueVerifier
             || (current.Size == expected.Size && current.LastWriteUtcTicks == expected.LastWriteUtcTicks);
     }
 
-    private static bool IsSameRegistry(RegistryEntry current, RegistryEntry? expected)
+    internal static bool IsSameRegistry(RegistryEntry current, RegistryEntry? expected)
     {
         if (expected is null)
         {

@@ -208,7 +208,7 @@ public sealed class SqliteSnapshotRepository : ISnapshotRepository
             """,
             ("@name", name),
             ("@started", DateTime.UtcNow.Ticks),
-            ("@status", (long)SessionStatus.Recording),
+            ("@status", (long)SessionStatus.Preparing),
             ("@drives", JsonSerializer.Serialize(drives)));
         // last_insert_rowid is per connection, so it must run on the same connection that
         // performed the insert.
@@ -240,14 +240,14 @@ public sealed class SqliteSnapshotRepository : ISnapshotRepository
         // unknown id leaves the transaction uncommitted, and disposing it rolls back.
         if (ExecuteNonQuery(connection, transaction,
             "UPDATE sessions SET status = @status, stopped_utc_ticks = @stopped WHERE id = @id;",
-            ("@status", (long)SessionStatus.Analyzed),
+            ("@status", (long)SessionStatus.Ready),
             ("@stopped", DateTime.UtcNow.Ticks),
             ("@id", sessionId)) == 0)
         {
             throw new InvalidOperationException($"Session {sessionId} does not exist.");
         }
 
-        // Analyzed sessions access their indexed diff, not the raw before/after
+        // Ready sessions access their indexed diff, not the raw before/after
         // baselines. Remove the redundant copies now; the stored change rows
         // remain intact.
         ExecuteNonQuery(connection, transaction, "DELETE FROM baseline_files WHERE session_id = @id;",
