@@ -41,16 +41,16 @@ public static class Labels
     public static string ResidueText(ResidueStatus status) => status switch
     {
         ResidueStatus.Residue => "Resíduo",
-        ResidueStatus.Cleaned => "Limpo",
-        ResidueStatus.ChangedLater => "Alterado depois",
-        ResidueStatus.Inconclusive => "Não verificado",
+        ResidueStatus.Clean => "Limpo",
+        ResidueStatus.ChangedSince => "Alterado depois",
+        ResidueStatus.NotCheckable => "Não verificado",
         _ => status.ToString()
     };
 
     /// <summary>
     /// An empty value name is the key's default value and shows as "(Padrão)"; null shows nothing.
     /// </summary>
-    public static string ValueNameText(string valueName) =>
+    public static string ValueNameText(string? valueName) =>
         valueName switch
         {
             null => string.Empty,

@@ -8,8 +8,8 @@ public sealed record StartupState(
     HashSet<long> Interrupted);
 
 /// <summary>
-/// Recuperación al arranque: reclasifica a "Interrupted" las sesiones que quedaron en "Running"
-/// por haberse cerrado el proceso a mitad de un análisis, y devuelve la actividad persistida para
+/// Recuperación al arranque: devuelve a "Recording" las sesiones que quedaron en "Processing"
+/// por haberse cerrado el proceso a mitad de la parada, para poder pararlas de nuevo, y devuelve la actividad persistida para
 /// mostrarla en la ventana principal.
 /// </summary>
 public static class StartupRecovery
@@ -18,18 +18,19 @@ public static class StartupRecovery
     {
         foreach (var session in repository.ListSessions())
         {
-            // Runs only at startup, so any session still Running was left by a process that ended
-            // mid-analysis.
-            if (session.Status == SessionStatus.Running)
-                repository.SetStatus(session.Id, SessionStatus.Interrupted);
+            // Runs only at startup, so any session still Processing was left by a process that
+            // ended mid-stop; as after a failed stop, it goes back to Recording.
+            if (session.Status == SessionStatus.Processing)
+                repository.SetStatus(session.Id, SessionStatus.Recording);
         }
 
         // Listed again rather than reusing the first pass, so reclassified sessions show their
-        // Interrupted status.
+        // Recording status.
         var sessions = repository.ListSessions();
-        // Failed sessions join the interrupted set too, so the window treats both the same way.
+        // Recording sessions were left unfinished by an earlier run; Failed sessions join them, so
+        // the window treats both the same way.
         var interrupted = sessions
-            .Where(s => s.Status is SessionStatus.Interrupted or SessionStatus.Failed)
+            .Where(s => s.Status is SessionStatus.Recording or SessionStatus.Failed)
             .Select(s => s.Id)
             .ToHashSet();
 

@@ -64,7 +64,7 @@ public sealed class DetailsViewModel : ObservableObject
             new ResidueOption("Todos", null),
             new ResidueOption("Resíduo", ResidueStatus.Residue),
             new ResidueOption("Limpo", ResidueStatus.Clean),
-            new ResidueOption("Alterado depois", ResidueStatus.ChangedLater),
+            new ResidueOption("Alterado depois", ResidueStatus.ChangedSince),
             new ResidueOption("Não verificado", ResidueStatus.NotCheckable)
         };
         // The residue filter starts on "Resíduo", so the results view first shows only items still
@@ -238,7 +238,7 @@ public sealed class DetailsViewModel : ObservableObject
             return
                 "Resíduo: " + CountOf(ResidueStatus.Residue).ToString("N0") +
                 "   ·   Limpo: " + CountOf(ResidueStatus.Clean).ToString("N0") +
-                "   ·   Alterado depois: " + CountOf(ResidueStatus.ChangedLater).ToString("N0") +
+                "   ·   Alterado depois: " + CountOf(ResidueStatus.ChangedSince).ToString("N0") +
                 "   ·   Não verificado: " + CountOf(ResidueStatus.NotCheckable).ToString("N0") +
                 "   ·   Total: " + total.ToString("N0");
         }
@@ -259,7 +259,7 @@ public sealed class DetailsViewModel : ObservableObject
         var version = ++_loadVersion;
         // Tab 1 shows registry changes and tab 0 file changes; tabs from 2 upward are not change
         // lists, so IsChangesTab is false there.
-        var group = _tabIndex == 1 ? ChangeGroup.Registry : ChangeGroup.File;
+        var group = _tabIndex == 1 ? ChangeGroup.Registry : ChangeGroup.Files;
         var kind = _selectedKind.Kind;
         var searchText = string.IsNullOrWhiteSpace(_searchText) ? null : _searchText.Trim();
         // Inputs are captured before awaiting so the background query uses the values from the

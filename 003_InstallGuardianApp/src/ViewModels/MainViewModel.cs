@@ -36,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         foreach (var path in ScanDefaults.GetFixedDrives())
         {
-            var drive = new DriveOption(path, initiallySelected: true);
+            var drive = new DriveOption(path, isSelected: true);
             // Each drive checkbox change re-evaluates NoDriveSelected and the start command, so
             // unticking every drive disables Start.
             drive.PropertyChanged += (_, e) =>
