@@ -1,23 +1,10 @@
 namespace InstallGuardian.Core.Ntfs
 {
     // The fields of the NTFS boot sector that locate the MFT.
-    internal sealed class NtfsBootSector
+    internal sealed record NtfsBootSector(int ClusterSize, int RecordSize, long MftCluster)
     {
         // A multiple of every sector size in use, so the read stays sector-aligned on a raw volume.
         public const int ReadSize = 4096;
-
-        private NtfsBootSector(int sectorSize, int clusterSize, int recordSize, long mftCluster)
-        {
-            SectorSize = sectorSize;
-            ClusterSize = clusterSize;
-            RecordSize = recordSize;
-            MftCluster = mftCluster;
-        }
-
-        public int SectorSize { get; }
-        public int ClusterSize { get; }
-        public int RecordSize { get; }
-        public long MftCluster { get; }
 
         public static NtfsBootSector Read(Stream volume)
         {
@@ -51,7 +38,7 @@ namespace InstallGuardian.Core.Ntfs
                 throw new NtfsScanException("Setor de boot NTFS inválido.");
             }
 
-            return new NtfsBootSector(sectorSize, (int)clusterSize, (int)recordSize, mftCluster);
+            return new NtfsBootSector((int)clusterSize, (int)recordSize, mftCluster);
         }
 
         private static bool IsPowerOfTwo(long value) => (value & (value - 1)) == 0;

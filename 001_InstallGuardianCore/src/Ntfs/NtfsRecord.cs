@@ -37,25 +37,11 @@ namespace InstallGuardian.Core.Ntfs
     }
 
     // The fixed header of a FILE record.
-    internal readonly struct NtfsRecordHeader
+    internal readonly record struct NtfsRecordHeader(
+        ushort SequenceNumber, int FirstAttributeOffset, ushort Flags, int BytesInUse, ulong BaseRecordReference)
     {
         private const ushort FlagInUse = 0x0001;
         private const ushort FlagDirectory = 0x0002;
-
-        private NtfsRecordHeader(ushort sequenceNumber, int firstAttributeOffset, ushort flags, int bytesInUse, ulong baseRecordReference)
-        {
-            SequenceNumber = sequenceNumber;
-            FirstAttributeOffset = firstAttributeOffset;
-            Flags = flags;
-            BytesInUse = bytesInUse;
-            BaseRecordReference = baseRecordReference;
-        }
-
-        public ushort SequenceNumber { get; }
-        public int FirstAttributeOffset { get; }
-        public ushort Flags { get; }
-        public int BytesInUse { get; }
-        public ulong BaseRecordReference { get; }
 
         public bool InUse => (Flags & FlagInUse) != 0;
         public bool IsDirectory => (Flags & FlagDirectory) != 0;
