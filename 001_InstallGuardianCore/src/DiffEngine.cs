@@ -9,11 +9,11 @@ public static class DiffEngine
         ArgumentNullException.ThrowIfNull(baseline);
         ArgumentNullException.ThrowIfNull(current);
         // Paths compare case-insensitively, as on Windows.
-        return Diff(baseline, current, e => e.Path, ResidueVerifier.IsSameFile, (kind, old, now) => new Change
+        return Diff(baseline, current, e => e.Path, ResidueVerifier.IsSameFile, (kind, entry, old, now) => new Change
         {
-            Item = (now ?? old)!.IsDirectory ? ItemKind.Folder : ItemKind.File,
+            Item = entry.IsDirectory ? ItemKind.Folder : ItemKind.File,
             Kind = kind,
-            Path = (now ?? old)!.Path,
+            Path = entry.Path,
             OldFile = old,
             NewFile = now
         });
@@ -25,12 +25,12 @@ public static class DiffEngine
         ArgumentNullException.ThrowIfNull(current);
         // A NUL never occurs in a key path, so it keeps a key ("A") apart from its default value ("A\0").
         return Diff(baseline, current, e => e.ValueName is null ? e.KeyPath : e.KeyPath + "\0" + e.ValueName,
-            ResidueVerifier.IsSameRegistry, (kind, old, now) => new Change
+            ResidueVerifier.IsSameRegistry, (kind, entry, old, now) => new Change
             {
-                Item = (now ?? old)!.ValueName is null ? ItemKind.RegistryKey : ItemKind.RegistryValue,
+                Item = entry.ValueName is null ? ItemKind.RegistryKey : ItemKind.RegistryValue,
                 Kind = kind,
-                Path = (now ?? old)!.KeyPath,
-                ValueName = (now ?? old)!.ValueName,
+                Path = entry.KeyPath,
+                ValueName = entry.ValueName,
                 OldRegistry = old,
                 NewRegistry = now
             });
@@ -40,12 +40,13 @@ public static class DiffEngine
         a is null || b is null ? a is null && b is null : a.AsSpan().SequenceEqual(b);
 
     // The baseline is held by key; the current side streams past it, and what is left was deleted.
+    // create gets the kind, the entry that exists now (or the old one when deleted), old and new.
     private static IEnumerable<Change> Diff<T>(
         IEnumerable<T> baseline,
         IEnumerable<T> current,
         Func<T, string> key,
         Func<T, T?, bool> same,
-        Func<ChangeKind, T?, T?, Change> create)
+        Func<ChangeKind, T, T?, T?, Change> create)
         where T : class
     {
         var pending = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
@@ -57,16 +58,16 @@ public static class DiffEngine
         {
             if (!pending.Remove(key(entry), out var old))
             {
-                yield return create(ChangeKind.Created, null, entry);
+                yield return create(ChangeKind.Created, entry, null, entry);
             }
             else if (!same(entry, old))
             {
-                yield return create(ChangeKind.Modified, old, entry);
+                yield return create(ChangeKind.Modified, entry, old, entry);
             }
         }
         foreach (var old in pending.Values)
         {
-            yield return create(ChangeKind.Deleted, old, null);
+            yield return create(ChangeKind.Deleted, old, old, null);
         }
     }
 }

@@ -9,8 +9,8 @@ public sealed record StartupState(
 
 /// <summary>
 /// Recuperación al arranque: devuelve a "Recording" las sesiones que quedaron en "Processing"
-/// por haberse cerrado el proceso a mitad de la parada, para poder pararlas de nuevo, y devuelve la actividad persistida para
-/// mostrarla en la ventana principal.
+/// por haberse cerrado el proceso a mitad de la parada, para poder pararlas de nuevo, y devuelve
+/// la actividad persistida para mostrarla en la ventana principal.
 /// </summary>
 public static class StartupRecovery
 {
