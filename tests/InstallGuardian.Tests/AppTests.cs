@@ -47,11 +47,13 @@ public sealed class AppTests : IDisposable
         repo.SetStatus(cut, SessionStatus.Processing);
         var done = repo.CreateSession("pronta", [_w.Root]);
         repo.CompleteSession(done);
+        var midBaseline = repo.CreateSession("linha base", [_w.Root]);
 
         var state = StartupRecovery.Run(repo);
 
-        Assert.Equal([cut], state.Interrupted);
+        Assert.Equal([cut, midBaseline], state.Interrupted.Order());
         Assert.Equal(SessionStatus.Recording, state.Sessions.Single(s => s.Id == cut).Status);
+        Assert.Equal(SessionStatus.Preparing, state.Sessions.Single(s => s.Id == midBaseline).Status);
         Assert.Equal(SessionStatus.Ready, repo.GetSession(done)!.Status);
     }
 }

@@ -10,7 +10,8 @@ public sealed record StartupState(
 /// <summary>
 /// Recuperación al arranque: devuelve a "Recording" las sesiones que quedaron en "Processing"
 /// por haberse cerrado el proceso a mitad de la parada, para poder pararlas de nuevo, y devuelve
-/// la actividad persistida para mostrarla en la ventana principal.
+/// la actividad persistida para mostrarla en la ventana principal. Las que quedaron en "Preparing"
+/// se cortaron a mitad de la línea base y también se marcan como interrumpidas.
 /// </summary>
 public static class StartupRecovery
 {
@@ -27,10 +28,10 @@ public static class StartupRecovery
         // Listed again rather than reusing the first pass, so reclassified sessions show their
         // Recording status.
         var sessions = repository.ListSessions();
-        // Recording sessions were left unfinished by an earlier run; Failed sessions join them, so
-        // the window treats both the same way.
+        // Preparing and Recording sessions were left unfinished by an earlier run (a Preparing one
+        // mid-baseline); Failed sessions join them, so the window treats them the same way.
         var interrupted = sessions
-            .Where(s => s.Status is SessionStatus.Recording or SessionStatus.Failed)
+            .Where(s => s.Status is SessionStatus.Preparing or SessionStatus.Recording or SessionStatus.Failed)
             .Select(s => s.Id)
             .ToHashSet();
 
