@@ -172,7 +172,7 @@ public static class RegistryValueCodec
             }
             return values;
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or FormatException)
         {
             throw new InvalidDataException("Malformed MultiString data.", ex);
         }

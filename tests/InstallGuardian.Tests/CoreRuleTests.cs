@@ -27,6 +27,8 @@ public sealed class CoreRuleTests
         Assert.Throws<InvalidDataException>(() => RegistryValueCodec.Decode([9, 0, 0, 0, 1], RegistryValueKind.MultiString));
         // The screen shows malformed data as hex instead of failing.
         Assert.Equal("01 02 03", RegistryValueCodec.Format(new RegistryEntry("K", "v", (int)RegistryValueKind.QWord, [1, 2, 3])));
+        // A string length prefix that runs past five bytes.
+        Assert.Equal("01 00 00 00 FF FF FF FF FF", RegistryValueCodec.Format(new RegistryEntry("K", "v", (int)RegistryValueKind.MultiString, [1, 0, 0, 0, 255, 255, 255, 255, 255])));
     }
 
     [Fact]

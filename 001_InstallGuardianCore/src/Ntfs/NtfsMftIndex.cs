@@ -119,6 +119,9 @@ namespace InstallGuardian.Core.Ntfs
         {
             ArgumentNullException.ThrowIfNull(options);
             _excluded = new PathPrefixMatcher(options.ExcludedPathPrefixes, true);
+            // Cached directory paths depend on the excluded prefixes, so each call resolves them afresh.
+            Array.Clear(_dirState);
+            Array.Clear(_dirPath);
 
             for (var record = NtfsFormat.FirstUserRecord; record < _count; record++)
             {
