@@ -125,10 +125,8 @@ namespace InstallGuardian.Core.Ntfs
 
             for (var record = NtfsFormat.FirstUserRecord; record < _count; record++)
             {
-                /// <summary>
-                /// Checks for cancellation once every 4096 records, when the low 12 bits of the
-                /// record number are zero, so the token is not polled on every iteration.
-                /// </summary>
+                // Checks for cancellation once every 4096 records, when the low 12 bits of the
+                // record number are zero, so the token is not polled on every iteration.
                 if ((record & 0xFFF) == 0)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -145,11 +143,9 @@ namespace InstallGuardian.Core.Ntfs
                 // Prefer the Win32/POSIX name; keep an alternate-namespace
                 // name only when the file has no Win32 name at all.
                 var hasWin32Name = false;
-                /// <summary>
-                /// First pass over the name chain. It decides whether any non-DOS name exists
-                /// before the second pass filters out DOS names. The chain runs newest first, so a
-                /// single pass cannot know this in advance.
-                /// </summary>
+                // First pass over the name chain. It decides whether any non-DOS name exists
+                // before the second pass filters out DOS names. The chain runs newest first, so a
+                // single pass cannot know this in advance.
                 for (var n = _firstName[record]; n >= 0; n = _names[n].Next)
                 {
                     if (_names[n].Namespace != NamespaceDos)

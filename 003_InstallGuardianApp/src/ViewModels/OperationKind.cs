@@ -1,10 +1,10 @@
 namespace InstallGuardian.App.ViewModels;
 
-/// <summary>Fase del análisis durante el que se produjo la cancelación (o <see cref="None"/>).</summary>
+/// <summary>The long operation the main window is running (or <see cref="None"/>).</summary>
 public enum OperationKind
 {
     /// <summary>
-    /// No cancellation happened during any phase.
+    /// No operation is running.
     /// </summary>
     None,
     Preparing,
