@@ -69,7 +69,6 @@ public sealed class RegistryScanner : IRegistryScanner
             // back as null.
             var missing = new object();
             object? raw;
-            RegistryValueKind kind;
             try
             {
                 // Environment names are left unexpanded so REG_EXPAND_SZ data compares the same as
@@ -85,7 +84,7 @@ public sealed class RegistryScanner : IRegistryScanner
                 return null;
             }
 
-            kind = key.GetValueKind(valueName);
+            var kind = key.GetValueKind(valueName);
             // A null result is encoded as an empty byte array, as in TryReadValue, so Read and
             // Scan yield equal bytes for the same value.
             return new RegistryEntry(path, valueName, (int)kind, RegistryValueCodec.Encode(raw ?? Array.Empty<byte>(), kind));

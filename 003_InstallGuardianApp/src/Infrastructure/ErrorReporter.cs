@@ -15,14 +15,12 @@ public static class ErrorReporter
     /// </summary>
     public static string Describe(Exception exception)
     {
-        var detail = exception switch
+        return exception switch
         {
             UnauthorizedAccessException => "Acesso negado por alguma parte do sistema. Verifique se o aplicativo está sendo executado como administrador.",
             IOException => "Ocorreu um erro de leitura ou gravação. Verifique o espaço em disco e tente novamente.",
             _ => "Ocorreu um erro inesperado. Tente novamente." + "\n\n" +
                  "Detalhes técnicos: " + exception.Message
         };
-
-        return detail;
     }
 }

@@ -11,7 +11,6 @@ using System.Windows.Data;
 using InstallGuardian.App.Infrastructure;
 using InstallGuardian.Core;
 using Microsoft.Win32;
-using Application = System.Windows.Application;
 
 namespace InstallGuardian.App.ViewModels;
 
@@ -404,8 +403,7 @@ public sealed class DetailsViewModel : ObservableObject
 
         try
         {
-            var enumerable = _services.Repository.EnumerateChanges(sessionId);
-            foreach (var result in _services.Verifier.Verify(enumerable, token))
+            foreach (var result in _services.Verifier.Verify(_services.Repository.EnumerateChanges(sessionId), token))
             {
                 // Checked on every item so cancel stops at the next result even if the verifier
                 // does not throw.
@@ -472,7 +470,7 @@ public sealed class DetailsViewModel : ObservableObject
         var path = dialog.FileName;
         // Columns follow CsvHeaders one for one; adding a field means adding its header at the
         // same position.
-        var lines = rows.Select(r => (IReadOnlyList<string>)new[]
+        var lines = rows.Select(r => new[]
         {
             r.StatusText, r.Row.Type, r.Row.ChangeText, r.Row.Path,
             r.Row.ValueName, r.Row.OldSize, r.Row.NewSize,
